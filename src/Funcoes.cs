@@ -194,7 +194,8 @@ namespace LaybackThreads
                         responseMessage = new HttpResponseMessage();
 
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
-                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex);
+                    // A reason phrase may hold no line break, so it takes the message, not the stack trace.
+                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex.Message);
                 }
 
                 // On a network failure or timeout the caught branch builds a response with no
