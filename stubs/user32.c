@@ -6,9 +6,7 @@
  * through System.Windows.Forms.NativeWindow.WndProc(IntPtr, Msg, IntPtr, IntPtr).
  */
 #include <stdint.h>
-#include <mono/jit/jit.h>
 #include <mono/metadata/appdomain.h>
-#include <mono/metadata/assembly.h>
 #include <mono/metadata/class.h>
 #include <mono/metadata/image.h>
 #include <mono/metadata/object.h>
