@@ -41,12 +41,12 @@ namespace LaybackThreads
             // The icon file is resolved against the current working directory, not the assembly
             // folder.
             notifyIcon.Icon = new Icon("logo.ico");
-            if (title != (string)null)
+            if (title != null)
                 notifyIcon.BalloonTipTitle = title;
-            if (body != (string)null)
+            if (body != null)
                 notifyIcon.BalloonTipText = body;
-            notifyIcon.BalloonTipClosed += (EventHandler)((sender, args) => dispose(notifyIcon));
-            notifyIcon.BalloonTipClicked += (EventHandler)((sender, args) => dispose(notifyIcon));
+            notifyIcon.BalloonTipClosed += (sender, args) => dispose(notifyIcon);
+            notifyIcon.BalloonTipClicked += (sender, args) => dispose(notifyIcon);
             // A timeout of 0 leaves the display time to Windows.
             notifyIcon.ShowBalloonTip(0);
         }
@@ -124,12 +124,12 @@ namespace LaybackThreads
             try
             {
 
-                wc.DownloadFileCompleted += (AsyncCompletedEventHandler)((sender, e) => of_Download(
+                wc.DownloadFileCompleted += (sender, e) => of_Download(
                         al_handle,
                         WM_USER,
                         pastaArquivo,
                         e
-                    ));
+                    );
                 // Completion is reported through of_Download, which sends the full saved path on
                 // success and an empty string on error, including a cancelled download.
                 wc.DownloadFileAsync(uri, pastaArquivo);
@@ -163,7 +163,7 @@ namespace LaybackThreads
         {
             var handler = new HttpClientHandler()
             {
-                AutomaticDecompression = System.Net.DecompressionMethods.Deflate | System.Net.DecompressionMethods.GZip
+                AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip
             };
 
             using (HttpClient httpClient = new HttpClient(handler))
@@ -195,7 +195,7 @@ namespace LaybackThreads
 
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
                     // A reason phrase may hold no line break, so it takes the message, not the stack trace.
-                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex.Message);
+                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", ex.Message);
                 }
 
                 // On a network failure or timeout the caught branch builds a response with no
@@ -239,7 +239,7 @@ namespace LaybackThreads
                         responseMessage = new HttpResponseMessage();
 
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
-                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex);
+                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", ex);
                 }
 
                 string ls_json = responseMessage.Content != null ? responseMessage.Content.ReadAsStringAsync().Result : "";
@@ -280,7 +280,7 @@ namespace LaybackThreads
                         responseMessage = new HttpResponseMessage();
 
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
-                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex);
+                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", ex);
                 }
 
                 string ls_json = responseMessage.Content != null ? responseMessage.Content.ReadAsStringAsync().Result : "";
@@ -320,7 +320,7 @@ namespace LaybackThreads
                         responseMessage = new HttpResponseMessage();
 
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
-                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex);
+                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", ex);
                 }
 
                 string ls_json = responseMessage.Content != null ? responseMessage.Content.ReadAsStringAsync().Result : "";
@@ -368,7 +368,7 @@ namespace LaybackThreads
                         responseMessage = new HttpResponseMessage();
 
                     responseMessage.StatusCode = HttpStatusCode.InternalServerError;
-                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", (object)ex);
+                    responseMessage.ReasonPhrase = string.Format("RestHttpClient.SendRequest failed: {0}", ex);
                 }
 
                 ls_json = responseMessage.Content != null ? responseMessage.Content.ReadAsStringAsync().Result : "";
