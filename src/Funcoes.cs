@@ -172,7 +172,7 @@ namespace LaybackThreads
                 // block turns that into an empty reply.
                 httpClient.Timeout = TimeSpan.FromSeconds(15);
 
-                StringContent httpConent = new StringContent(as_json_post, Encoding.UTF8);
+                StringContent httpContent = new StringContent(as_json_post, Encoding.UTF8);
 
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // Both headers are added as given; a null app key or session token makes Add throw
@@ -186,7 +186,7 @@ namespace LaybackThreads
                 HttpResponseMessage responseMessage = null;
                 try
                 {
-                    responseMessage = await httpClient.PostAsync(as_url, httpConent);
+                    responseMessage = await httpClient.PostAsync(as_url, httpContent);
                 }
                 catch (Exception ex)
                 {
@@ -298,7 +298,7 @@ namespace LaybackThreads
             GetGraficoSofa(al_handle, WM_USER, as_host_aposta, as_json_post);
         }
 
-        private static async Task GetGraficoSofa(int al_handle, uint WM_USER, string as_host_aposta, string as_json_post)
+        private static async Task GetGraficoSofa(int al_handle, uint WM_USER, string as_url, string as_json_post)
         {
 
             using (HttpClient httpClient = new HttpClient())
@@ -312,7 +312,7 @@ namespace LaybackThreads
                 HttpResponseMessage responseMessage = null;
                 try
                 {
-                    responseMessage = await httpClient.GetAsync(as_host_aposta);
+                    responseMessage = await httpClient.GetAsync(as_url);
                 }
                 catch (Exception ex)
                 {
@@ -347,7 +347,7 @@ namespace LaybackThreads
             }
         }
 
-        private static async Task GetApiLayback(int al_handle, uint WM_USER, string as_param, string aToken, string as_host_aposta)
+        private static async Task GetApiLayback(int al_handle, uint WM_USER, string as_param, string aToken, string as_url)
         {
             HttpResponseMessage responseMessage = null;
             string ls_json;
@@ -360,7 +360,7 @@ namespace LaybackThreads
                 httpClient.DefaultRequestHeaders.Add("token", aToken);
                 try
                 {
-                    responseMessage = await httpClient.GetAsync(as_host_aposta);
+                    responseMessage = await httpClient.GetAsync(as_url);
                 }
                 catch (Exception ex)
                 {
